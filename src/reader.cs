@@ -163,6 +163,7 @@ namespace freader
             preenrollmentFmds = new List<DPUruNet.Fmd>();
 
             count = 0;
+            HuellaXml = null;
             OpenReader();
             StartCaptureAsync(this.OnCapturedEnroll);
         }
@@ -316,7 +317,8 @@ namespace freader
                         preenrollmentFmds.Clear();
                         count = 0;
                         // Serialize Xml - Write it to a file
-                        System.IO.File.WriteAllText(dir + "huella.xml", DPUruNet.Fmd.SerializeXml(resultEnrollment.Data));
+                        HuellaXml = DPUruNet.Fmd.SerializeXml(resultEnrollment.Data);
+                        System.IO.File.WriteAllText(dir + "huella.xml", HuellaXml);
 
                         //Guardar en count.txt el numero de capturas
                         System.IO.File.WriteAllText("count.txt", "4");

@@ -126,4 +126,19 @@ public class ReaderTests : IDisposable
                     Assert.Equal(finger.GetPixel(x, y).R, saved.GetPixel(x, y).R);
         }
     }
+
+    [Fact]
+    public void EnrollmentReturnsTheTemplateItWritesAndNullForAMixedSet()
+    {
+        string xml = Enroll(3, 3, 3, 3);
+        Assert.Equal(File.ReadAllText(_dir + "huella.xml"), xml);
+        Assert.NotNull(DPUruNet.Fmd.DeserializeXml(xml));
+        Assert.True(File.Exists(_dir + "huella.bmp"));
+
+        File.Delete(_dir + "huella.xml");
+        Assert.Null(Enroll(3, 3, 5, 3));
+        Assert.Equal("4", File.ReadAllText("count.txt"));
+        Assert.Equal("Matriculado fallo, intentar de nuevo.", File.ReadAllText("error.txt"));
+        Assert.False(File.Exists(_dir + "huella.xml"));
+    }
 }
