@@ -103,6 +103,7 @@ namespace freader
             getReader();
 
             this.Huellab64 = Huellab64;
+            verify = false;
 
             if (_verification == null)
             {

@@ -141,4 +141,53 @@ public class ReaderTests : IDisposable
         Assert.Equal("Matriculado fallo, intentar de nuevo.", File.ReadAllText("error.txt"));
         Assert.False(File.Exists(_dir + "huella.xml"));
     }
+
+    [Fact]
+    public void VerificationMatchesOnlyTheEnrolledFinger()
+    {
+        string template = Base64(Enroll(3, 3, 3, 3));
+        Place("a.png", Finger(3));
+        Assert.True(Verify(template, () => File.Exists(_dir + "huella.rsp")));
+        Assert.Equal("OK", File.ReadAllText(_dir + "huella.rsp"));
+
+        File.Delete(_dir + "huella.rsp");
+        Place("a.png", Finger(5));
+        Assert.False(Verify(template, () => File.Exists(_dir + "huella.rsp")));
+        Assert.Equal("NO", File.ReadAllText(_dir + "huella.rsp"));
+    }
+
+    [Fact]
+    public void VerificationSkipsABlankCaptureAndRefusesBadTemplates()
+    {
+        string template = Base64(Enroll(3, 3, 3, 3));
+        Place("a.png", Finger(0));
+        bool rspAfterBlank = true;
+        int ticks = 0;
+        Assert.True(Verify(template, () =>
+        {
+            if (File.Exists(Path.Combine(_folder, "a.png")) || ++ticks < 5)
+                return false;
+            if (ticks == 5)
+            {
+                rspAfterBlank = File.Exists(_dir + "huella.rsp");
+                Place("b.png", Finger(3));
+            }
+            return File.Exists(_dir + "huella.rsp");
+        }));
+        Assert.False(rspAfterBlank);
+
+        File.Delete(_dir + "huella.rsp");
+        Place("c.png", Finger(3));
+        foreach (string bad in new[] { "no es Base64", Base64("no es XML") })
+        {
+            bool result = true;
+            ticks = 0;
+            string shown = Run(() => ++ticks > 5, () => result = _reader.Verification(bad));
+            Assert.False(result);
+            Exception expected = Record.Exception(() => DPUruNet.Fmd.DeserializeXml(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(bad))));
+            Assert.Equal(expected.Message, shown);
+        }
+        Assert.False(File.Exists(_dir + "huella.rsp"));
+        Assert.True(File.Exists(Path.Combine(_folder, "c.png")));
+    }
 }
