@@ -12,6 +12,7 @@ public class ReaderTests : IDisposable
     private readonly string _dir;
     private readonly string _oldCurrent = Environment.CurrentDirectory;
     private readonly freader.reader _reader = new freader.reader();
+    private string _shown; // what the last dialog's label showed when it was closed
 
     public ReaderTests()
     {
@@ -53,10 +54,9 @@ public class ReaderTests : IDisposable
     }
 
     // Runs a call that shows a dialog and closes the dialog one tick after done() holds
-    // (or after ten seconds); returns the text the dialog's label shows then.
-    private string Run(Func<bool> done, Action call)
+    // (or after ten seconds).
+    private void Run(Func<bool> done, Action call)
     {
-        string shown = null;
         bool ready = false;
         DateTime limit = DateTime.Now.AddSeconds(10);
         using (Timer timer = new Timer { Interval = 50 })
@@ -68,7 +68,7 @@ public class ReaderTests : IDisposable
                 if (ready || DateTime.Now > limit)
                 {
                     Form form = Application.OpenForms[0];
-                    shown = form.Controls.OfType<Label>().Single().Text;
+                    _shown = form.Controls.OfType<Label>().Single().Text;
                     form.Close();
                 }
                 ready = done();
@@ -76,7 +76,6 @@ public class ReaderTests : IDisposable
             timer.Start();
             call();
         }
-        return shown;
     }
 
     private string Enroll(params int[] seeds)
@@ -180,12 +179,10 @@ public class ReaderTests : IDisposable
         Place("c.png", Finger(3));
         foreach (string bad in new[] { "no es Base64", Base64("no es XML") })
         {
-            bool result = true;
             ticks = 0;
-            string shown = Run(() => ++ticks > 5, () => result = _reader.Verification(bad));
-            Assert.False(result);
+            Assert.False(Verify(bad, () => ++ticks > 5));
             Exception expected = Record.Exception(() => DPUruNet.Fmd.DeserializeXml(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(bad))));
-            Assert.Equal(expected.Message, shown);
+            Assert.Equal(expected.Message, _shown);
         }
         Assert.False(File.Exists(_dir + "huella.rsp"));
         Assert.True(File.Exists(Path.Combine(_folder, "c.png")));
