@@ -87,7 +87,7 @@ namespace freader
 
         public void StartCapture()
         {
-            OpenReader();
+            if (!OpenReader()) throw new Exception("No se pudo abrir el lector.");
             StartCaptureAsync(this.OnCaptured);
         }
 
@@ -128,7 +128,7 @@ namespace freader
             // here, so no capture is started.
             firstFinger = DPUruNet.Fmd.DeserializeXml(HuellaXml);
 
-            OpenReader();
+            if (!OpenReader()) throw new Exception("No se pudo abrir el lector.");
             StartCaptureAsync(OnCapturedVerify);
         }
 
@@ -150,7 +150,7 @@ namespace freader
             _enroll.Dispose();
             _enroll = null;
 
-            // The reader is closed here even when the capture handler has already disposed it
+            // The reader is closed here unless the capture handler has already disposed of it
             // after a successful or invalid enrollment.
             CloseCapture();
 
@@ -165,7 +165,7 @@ namespace freader
 
             count = 0;
             HuellaXml = null;
-            OpenReader();
+            if (!OpenReader()) throw new Exception("No se pudo abrir el lector.");
             StartCaptureAsync(this.OnCapturedEnroll);
         }
 
@@ -203,6 +203,7 @@ namespace freader
                 {
                     _reader.CancelCapture();
                     _reader.Dispose();
+                    _reader = null;
                 }
 
             }
@@ -265,6 +266,7 @@ namespace freader
                 {
                     _reader.CancelCapture();
                     _reader.Dispose();
+                    _reader = null;
                 }
             }
             catch (Exception ex)
@@ -327,6 +329,7 @@ namespace freader
                         // Dispose of reader handle and dialog.
                         _reader.CancelCapture();
                         _reader.Dispose();
+                        _reader = null;
                         return;
                     }
                     else
@@ -340,6 +343,7 @@ namespace freader
                             // Dispose of reader handle and dialog.
                             _reader.CancelCapture();
                             _reader.Dispose();
+                            _reader = null;
 
                             return;
                         }
@@ -357,9 +361,9 @@ namespace freader
 
         public bool OpenReader()
         {
-            // Cooperative priority lets other applications share the device. A failed open only
-            // returns false, and the callers shown go on to start capture anyway.
-            if (_reader.Open(DPUruNet.Constants.CapturePriority.DP_PRIORITY_COOPERATIVE) != DPUruNet.Constants.ResultCode.DP_SUCCESS)
+            // Cooperative priority lets other applications share the device. With no reader or a
+            // failed open this returns false, and the callers start no capture.
+            if (_reader == null || _reader.Open(DPUruNet.Constants.CapturePriority.DP_PRIORITY_COOPERATIVE) != DPUruNet.Constants.ResultCode.DP_SUCCESS)
             {
                 return false;
             }
@@ -461,6 +465,7 @@ namespace freader
                 {
                     _reader.CancelCapture();
                     _reader.Dispose();
+                    _reader = null;
                 }
             }
         }
@@ -468,8 +473,12 @@ namespace freader
         public void CloseCapture()
         {
             // Dispose of reader handle.
-            _reader.CancelCapture();
-            _reader.Dispose();
+            if (_reader != null)
+            {
+                _reader.CancelCapture();
+                _reader.Dispose();
+                _reader = null;
+            }
         }
 
         public System.Drawing.Bitmap CreateBitmap(byte[] bytes, int width, int height)

@@ -127,7 +127,7 @@ public class ReaderTests : IDisposable
     }
 
     [Fact]
-    public void EnrollmentReturnsTheTemplateItWritesAndNullForAMixedSet()
+    public void EnrollmentReturnsTheTemplateItWritesAndNullForAMixedSetOrNoReader()
     {
         string xml = Enroll(3, 3, 3, 3);
         Assert.Equal(File.ReadAllText(_dir + "huella.xml"), xml);
@@ -139,6 +139,12 @@ public class ReaderTests : IDisposable
         Assert.Equal("4", File.ReadAllText("count.txt"));
         Assert.Equal("Matriculado fallo, intentar de nuevo.", File.ReadAllText("error.txt"));
         Assert.False(File.Exists(_dir + "huella.xml"));
+
+        Environment.SetEnvironmentVariable("DPURUNET_READERS", null);
+        string none = "";
+        Run(() => true, () => none = _reader.Enrollment());
+        Assert.Null(none);
+        Assert.Equal("No se pudo abrir el lector.", _shown);
     }
 
     [Fact]
