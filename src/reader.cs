@@ -188,11 +188,15 @@ namespace freader
                 // the last one remains on disk.
                 foreach (DPUruNet.Fid.Fiv fiv in captureResult.Data.Views)
                 {
-                    CreateBitmap(fiv.RawImage, fiv.Width, fiv.Height);
+                    CreateBitmap(fiv.RawImage, fiv.Width, fiv.Height).Dispose();
                 }
 
                 // Extract feature set from captured fingerprint image
                 resultConversion = DPUruNet.FeatureExtraction.CreateFmdFromFid(captureResult.Data, DPUruNet.Constants.Formats.Fmd.ANSI);
+                if (resultConversion.ResultCode != DPUruNet.Constants.ResultCode.DP_SUCCESS)
+                {
+                    throw new Exception(resultConversion.ResultCode.ToString());
+                }
 
                 // Serialize Xml - Write it to a file
                 System.IO.File.WriteAllText(dir + "huella.xml", DPUruNet.Fmd.SerializeXml(resultConversion.Data));
@@ -284,17 +288,13 @@ namespace freader
             {
                 // Check capture quality and throw an error if bad.
                 if (!CheckCaptureResult(captureResult)) return;
-                // The count goes up before conversion, so a capture that fails to convert still
-                // counts toward the four. In that case preenrollmentFmds ends up holding fewer
-                // entries than count.
-                count++;
 
                 DPUruNet.DataResult<DPUruNet.Fmd> resultConversion = DPUruNet.FeatureExtraction.CreateFmdFromFid(captureResult.Data, DPUruNet.Constants.Formats.Fmd.ANSI);
 
 
                 foreach (DPUruNet.Fid.Fiv fiv in captureResult.Data.Views)
                 {
-                    CreateBitmap(fiv.RawImage, fiv.Width, fiv.Height);
+                    CreateBitmap(fiv.RawImage, fiv.Width, fiv.Height).Dispose();
                 }
 
                 if (resultConversion.ResultCode != DPUruNet.Constants.ResultCode.DP_SUCCESS)
@@ -303,6 +303,7 @@ namespace freader
                 }
                 
                 preenrollmentFmds.Add(resultConversion.Data);
+                count++;
 
 
 
@@ -507,8 +508,7 @@ namespace freader
             }
 
             bmp.UnlockBits(data);
-            // The bitmap is saved to disk and also returned to the caller. The callers shown
-            // ignore the returned bitmap and never dispose it.
+            // The bitmap is saved to disk and also returned to the caller, which disposes it.
             bmp.Save(dir+ "huella.bmp", ImageFormat.Bmp);
 
             return bmp;
