@@ -60,7 +60,7 @@ namespace freader
                     _reader = r;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return "";
             }
@@ -211,7 +211,7 @@ namespace freader
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -273,7 +273,7 @@ namespace freader
                     _reader = null;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -354,7 +354,7 @@ namespace freader
                 // Guardar el numero de capturas actuales en count.txt
                 System.IO.File.WriteAllText("count.txt", count.ToString());
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -375,7 +375,7 @@ namespace freader
         public bool StartCaptureAsync(DPUruNet.Reader.CaptureCallback OnCaptured)
         {
             // Activate capture handler
-            _reader.On_Captured += new DPUruNet.Reader.CaptureCallback(OnCaptured);
+            _reader.On_Captured += OnCaptured;
 
             // Call capture
             if (!CaptureFingerAsync())
@@ -397,15 +397,15 @@ namespace freader
 
             // A busy reader waits only 50 ms and then carries on to CaptureAsync without checking
             // its status again.
-            if ((_reader.Status.Status == DPUruNet.Constants.ReaderStatuses.DP_STATUS_BUSY))
+            if (_reader.Status.Status == DPUruNet.Constants.ReaderStatuses.DP_STATUS_BUSY)
             {
                 System.Threading.Thread.Sleep(50);
             }
-            else if ((_reader.Status.Status == DPUruNet.Constants.ReaderStatuses.DP_STATUS_NEED_CALIBRATION))
+            else if (_reader.Status.Status == DPUruNet.Constants.ReaderStatuses.DP_STATUS_NEED_CALIBRATION)
             {
                 _reader.Calibrate();
             }
-            else if ((_reader.Status.Status != DPUruNet.Constants.ReaderStatuses.DP_STATUS_READY))
+            else if (_reader.Status.Status != DPUruNet.Constants.ReaderStatuses.DP_STATUS_READY)
             {
                 throw new System.Exception("Reader Status - " + _reader.Status.Status);
             }
@@ -426,7 +426,7 @@ namespace freader
                 }
 
                 // Send message if the capture was not canceled
-                if ((captureResult.Quality != DPUruNet.Constants.CaptureQuality.DP_QUALITY_CANCELED))
+                if (captureResult.Quality != DPUruNet.Constants.CaptureQuality.DP_QUALITY_CANCELED)
                 {
                     throw new Exception("Quality - " + captureResult.Quality);
                 }
@@ -449,7 +449,7 @@ namespace freader
                     throw new System.Exception("" + captureResult);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
