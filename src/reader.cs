@@ -372,10 +372,10 @@ namespace freader
             return true;
         }
 
-        public bool StartCaptureAsync(DPUruNet.Reader.CaptureCallback OnCaptured)
+        public bool StartCaptureAsync(DPUruNet.Reader.CaptureCallback captureCallback)
         {
             // Activate capture handler
-            _reader.On_Captured += OnCaptured;
+            _reader.On_Captured += captureCallback;
 
             // Call capture
             if (!CaptureFingerAsync())
@@ -457,7 +457,7 @@ namespace freader
             return true;
         }
 
-        public void CancelCaptureAndCloseReader(DPUruNet.Reader.CaptureCallback OnCaptured)
+        public void CancelCaptureAndCloseReader(DPUruNet.Reader.CaptureCallback captureCallback)
         {
             using (DPUruNet.Tracer tracer = new DPUruNet.Tracer("Form_Main::CancelCaptureAndCloseReader"))
             {
